@@ -77,23 +77,23 @@ static class AuthorShare
                 // Dropping the raw reference here is balanced by the runtime wrapper, which holds
                 // its own.
                 Marshal.Release(ptr);
-                dtm.DataRequested += new TypedEventHandler<DataTransferManager, DataRequestedEventArgs>(delegate (DataTransferManager sender, DataRequestedEventArgs args)
-                    {
-                        var p = args.Request.Data;
-                        // An empty or missing title falls back to the file's name.
-                        p.Properties.Title = string.IsNullOrEmpty(title) ? file.Name : title;
-                        p.SetStorageItems(new List<IStorageItem> { file });
-                    });
-                dtm.TargetApplicationChosen += new TypedEventHandler<DataTransferManager, TargetApplicationChosenEventArgs>((sender, args) =>
-                    {
-                        code = 0;
-                        Console.WriteLine("chosen " + args.ApplicationName);
-                        // Waits 20 seconds after a pick before closing, leaving the target app
-                        // time to receive the file.
-                        var t = new System.Windows.Forms.Timer { Interval = 20000 };
-                        t.Tick += delegate { f.Close(); };
-                        t.Start();
-                    });
+                dtm.DataRequested += delegate (DataTransferManager sender, DataRequestedEventArgs args)
+                {
+                    var p = args.Request.Data;
+                    // An empty or missing title falls back to the file's name.
+                    p.Properties.Title = string.IsNullOrEmpty(title) ? file.Name : title;
+                    p.SetStorageItems(new List<IStorageItem> { file });
+                };
+                dtm.TargetApplicationChosen += (sender, args) =>
+                {
+                    code = 0;
+                    Console.WriteLine("chosen " + args.ApplicationName);
+                    // Waits 20 seconds after a pick before closing, leaving the target app
+                    // time to receive the file.
+                    var t = new System.Windows.Forms.Timer { Interval = 20000 };
+                    t.Tick += delegate { f.Close(); };
+                    t.Start();
+                };
                 interop.ShowShareUIForWindow(f.Handle);
                 // When focus returns to the form after the dialog opens, it closes 1.5 seconds
                 // later unless a target was chosen or another window took focus.
